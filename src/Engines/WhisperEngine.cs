@@ -1,0 +1,3 @@
+using Whisper.net;
+
+namespace PishuVsluh.Engines;
