@@ -65,7 +65,7 @@ public partial class BluetoothStartupCard : UserControl
         // _busy and AudioMaintenance block a second run, and a run during recording or
         // transcription.
         if (_busy || _model is not {} model || model.AudioMaintenance ||
-            model.Phase is DictationPhase.Recording or DictationPhase.Transcribing) return;
+            model.Phase is DictationPhase.Recording or DictationPhase.Processing) return;
         _busy = true;
         model.AudioMaintenance = true;
         Refresh();

@@ -1,0 +1,6 @@
+namespace PishuVsluh.Engines;
+
+public interface ISpeechEngine : IDisposable
+{
+    string Transcribe(float[] samples, string language, CancellationToken token);
+}
