@@ -9,6 +9,8 @@ public sealed class SettingsStore
     public static SettingsStore Standard() => throw new NotImplementedException();
     /// <summary>Loads path; a missing or unreadable file gives the defaults.</summary>
     public SettingsStore(string path) => throw new NotImplementedException();
+    /// <summary>The folder that holds settings.json; the models folder lies in it.</summary>
+    public string Folder { get; } = "";
     public string Appearance { get; set; } = "Светлая";
     public bool LocalSelected { get; set; }
     public LocalModelChoice Model { get; set; }
