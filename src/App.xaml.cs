@@ -39,6 +39,13 @@ public partial class App : Application
             Shutdown(exitCode);
             return;
         }
+        // The licence self-test runs the same way: no mutex, no windows, then the program exits.
+        if (e.Args.Contains("--license-e2e"))
+        {
+            await LicenseE2E.Run(e.Args);
+            Shutdown();
+            return;
+        }
 
         AppLog.Info("startup");
         DispatcherUnhandledException += (_, args) =>

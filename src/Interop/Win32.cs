@@ -13,6 +13,7 @@ internal static class Win32
     public const uint InputKeyboard = 1;
     public const uint KeyEventFKeyUp = 0x0002;
     public const uint MapVkVkToVsc = 0;
+    public const int ErrorAccessDenied = 5, ErrorCancelled = 1223;
 
     public delegate nint LowLevelKeyboardProc(int code, nint wParam, nint lParam);
 

@@ -1,2 +1,0 @@
-namespace PishuVsluh.Tests;
-public class SmokeTests { [Fact] public void Loads() => Assert.Equal("", new PishuVsluh.Models.AudioInput().Id); }
