@@ -258,7 +258,7 @@ public sealed class AppModel : INotifyPropertyChanged
 
     public ITextInserter Inserter { get; }
 
-    // The local model (issue 4).
+    // The local model.
     public LocalModelChoice SelectedModel => _settings.Model;
     public bool CanChangeModel => Phase is not (DictationPhase.Recording or DictationPhase.Processing) && !Finishing && !Downloading && !Preparing;
 
