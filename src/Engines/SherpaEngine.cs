@@ -50,7 +50,7 @@ public sealed class SherpaEngine : ISpeechEngine
     /// Null maps to a null pointer. Every other result is an unmanaged allocation that
     /// FreeStringPointers must release.
     /// </summary>
-    private static nint Utf8(string? s) => s is null ? nint.Zero : Marshal.StringToHGlobalAnsi(s);
+    private static nint Utf8(string? s) => s is null ? nint.Zero : Marshal.StringToCoTaskMemUTF8(s);
 
     /// <summary>
     /// This must free exactly the fields the constructor filled through Utf8. A new string field
@@ -58,7 +58,7 @@ public sealed class SherpaEngine : ISpeechEngine
     /// </summary>
     private static void FreeStringPointers(ref Interop.SherpaOnnxOfflineRecognizerConfig config)
     {
-        void F(nint p) { if (p != nint.Zero) Marshal.FreeHGlobal(p); }
+        void F(nint p) { if (p != nint.Zero) Marshal.FreeCoTaskMem(p); }
         F(config.ModelConfig.Transducer.Encoder);
         F(config.ModelConfig.Transducer.Decoder);
         F(config.ModelConfig.Transducer.Joiner);
@@ -196,8 +196,8 @@ public sealed class WhisperEngine : ISpeechEngine
     }
 
     /// <summary>
-    /// An empty result or an exception on the GPU context triggers one rebuild on the CPU. After
-    /// cancellation, or once on the CPU, exceptions propagate and an empty result stays "".
+    /// An exception on the GPU context triggers one rebuild on the CPU; an empty result is silence and
+    /// is returned as it is. After cancellation, or once on the CPU, exceptions propagate.
     /// </summary>
     public string Transcribe(float[] samples, string language, CancellationToken token)
     {
@@ -205,7 +205,7 @@ public sealed class WhisperEngine : ISpeechEngine
         try
         {
             string result = _context.Transcribe(samples, language, token) ?? "";
-            if (result.Trim().Length > 0) return result;
+            return result;
         }
         catch when (!token.IsCancellationRequested && !_cpuOnly)
         {

@@ -23,7 +23,7 @@ public class EngineTests
 
     // The first context returns `first` (null: throws), a rebuilt one "текст"; expected null: the call throws.
     [Theory]
-    [InlineData(false, "", false, "текст", "True False", 1)]
+    [InlineData(false, "", false, "", "True", 0)]
     [InlineData(false, null, false, "текст", "True False", 1)]
     [InlineData(false, "", true, "", "True", 0)]
     [InlineData(false, null, true, null, "True", 0)]
