@@ -8,7 +8,7 @@ namespace PishuVsluh.Engines;
 /// </summary>
 public static class PcmNormalizer
 {
-    private const int TargetRate = 16000;
+    public const int TargetRate = 16000;
 
     public static float[] ToMono16k(ReadOnlySpan<byte> pcm, int sampleRate, int channels, int bitsPerSample)
     {

@@ -18,7 +18,7 @@ public sealed class SherpaEngine : ISpeechEngine
         // Starting from default leaves every unset field zero or a null pointer, so only the
         // fields assigned below reach the native side.
         Interop.SherpaOnnxOfflineRecognizerConfig config = default;
-        config.FeatConfig.SampleRate = 16000;
+        config.FeatConfig.SampleRate = PcmNormalizer.TargetRate;
         config.FeatConfig.FeatureDim = 80;
         config.ModelConfig.Transducer.Encoder = Utf8(encoder);
         config.ModelConfig.Transducer.Decoder = Utf8(decoder);
@@ -56,13 +56,13 @@ public sealed class SherpaEngine : ISpeechEngine
     /// </summary>
     private static void FreeStringPointers(ref Interop.SherpaOnnxOfflineRecognizerConfig config)
     {
-        void F(nint p) { if (p != nint.Zero) Marshal.FreeCoTaskMem(p); }
-        F(config.ModelConfig.Transducer.Encoder);
-        F(config.ModelConfig.Transducer.Decoder);
-        F(config.ModelConfig.Transducer.Joiner);
-        F(config.ModelConfig.Tokens);
-        F(config.ModelConfig.Provider);
-        F(config.DecodingMethod);
+        void Free(nint p) { if (p != nint.Zero) Marshal.FreeCoTaskMem(p); }
+        Free(config.ModelConfig.Transducer.Encoder);
+        Free(config.ModelConfig.Transducer.Decoder);
+        Free(config.ModelConfig.Transducer.Joiner);
+        Free(config.ModelConfig.Tokens);
+        Free(config.ModelConfig.Provider);
+        Free(config.DecodingMethod);
     }
 
     public string Transcribe(float[] samples, int? languageHint, CancellationToken token)
@@ -75,7 +75,7 @@ public sealed class SherpaEngine : ISpeechEngine
         try
         {
             // The samples must be 16 kHz, the same rate as FeatConfig.
-            SherpaOnnxAcceptWaveformOffline(stream, 16000, samples, samples.Length);
+            SherpaOnnxAcceptWaveformOffline(stream, PcmNormalizer.TargetRate, samples, samples.Length);
             // Cancellation is checked only between native calls, so a decode that is already
             // running is not interrupted.
             token.ThrowIfCancellationRequested();

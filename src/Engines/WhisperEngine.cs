@@ -29,7 +29,7 @@ public sealed class WhisperEngine : ISpeechEngine
     /// One second of silence at 16 kHz loads the model and runs a full pass before real input
     /// arrives.
     /// </summary>
-    public void Warmup(CancellationToken token) => Transcribe(new float[16000], "Русский", token);
+    public void Warmup(CancellationToken token) => Transcribe(new float[PcmNormalizer.TargetRate], "Русский", token);
     public void Dispose()
     {
         if (_disposed) return;
@@ -87,8 +87,7 @@ public sealed class WhisperEngine : ISpeechEngine
         _context ??= _createContext(!_cpuOnly);
         try
         {
-            string result = _context.Transcribe(samples, language, token) ?? "";
-            return result;
+            return _context.Transcribe(samples, language, token) ?? "";
         }
         catch when (!token.IsCancellationRequested && !_cpuOnly)
         {
