@@ -175,10 +175,10 @@ public partial class App : Application
     }
 
     /// Обслуживание аудио возможно, только пока нет загрузки, записи и распознавания.
-    internal bool BeginUpdate()
+    internal bool BeginAudioMaintenance()
     {
-        // Returns false and changes nothing when busy. On true the caller must call EndUpdate, or
-        // maintenance stays flagged.
+        // Returns false and changes nothing when busy. On true the caller must call
+        // EndAudioMaintenance, or maintenance stays flagged.
         bool busy = _model.AudioMaintenance || _model.Downloading || _model.Finishing;
         if (!busy)
             busy = _model.Phase is DictationPhase.Recording or DictationPhase.Processing;
@@ -188,7 +188,7 @@ public partial class App : Application
         return true;
     }
 
-    internal void EndUpdate()
+    internal void EndAudioMaintenance()
     {
         _model.AudioMaintenance = false;
     }

@@ -47,16 +47,16 @@ public partial class BluetoothStartupCard : UserControl
             return;
         }
         var state = BluetoothStartupService.State();
-        bool captureIdle = _model?.InputIsBluetooth == true;
+        bool inputIsBluetooth = _model?.InputIsBluetooth == true;
         bool available = !_busy && _model is not null && !_model.AudioMaintenance &&
                          _model.Phase is DictationPhase.Idle or DictationPhase.Result;
         DeviceLabel.Text = "Подключите Bluetooth-наушники и выберите их микрофон выше.";
-        DeviceLabel.Visibility = captureIdle || state.Enabled ? Visibility.Collapsed : Visibility.Visible;
+        DeviceLabel.Visibility = inputIsBluetooth || state.Enabled ? Visibility.Collapsed : Visibility.Visible;
         StateLabel.Text = state.Message;
         EnableButton.Visibility = state.Enabled || state.Pending ? Visibility.Collapsed : Visibility.Visible;
         RestoreButton.Visibility = state.Enabled ? Visibility.Visible : Visibility.Collapsed;
         RestoreButton.Content = state.Pending ? "Выключить" : "Восстановить";
-        EnableButton.IsEnabled = available && captureIdle && !state.Enabled && !state.Pending;
+        EnableButton.IsEnabled = available && inputIsBluetooth && !state.Enabled && !state.Pending;
         RestoreButton.IsEnabled = available && state.Enabled;
     }
 
