@@ -165,8 +165,8 @@ public partial class DashboardView : UserControl
     void UpdateFooter()
     {
         var unlicensed = _licenseRequired && !_license.Active;
-        TrialFooter.Visibility = (unlicensed) ? Visibility.Visible : Visibility.Collapsed;
-        ReadyFooter.Visibility = (unlicensed) ? Visibility.Collapsed : Visibility.Visible;
+        TrialFooter.Visibility = unlicensed ? Visibility.Visible : Visibility.Collapsed;
+        ReadyFooter.Visibility = unlicensed ? Visibility.Collapsed : Visibility.Visible;
         ReadyFooterText.Text = _licenseRequired && _license.Active ? "Лицензия активна · Локальная диктовка" : "Распознавание на этом компьютере";
         if (unlicensed)
         {

@@ -43,8 +43,8 @@ public sealed class SettingsStore
     public LocalModelChoice Model { get; set; }
     public string InputId { get; set; } = "";
     public string Language { get; set; } = "Русский";
-    /// <summary>RegisterHotKey's MOD_ values (GlobalHotkeyService.ModControl | ModAlt by default).</summary>
-    public uint ShortcutModifiers { get; set; } = 0x0002 | 0x0001;
+    /// <summary>RegisterHotKey's MOD_ values, Ctrl + Alt by default.</summary>
+    public uint ShortcutModifiers { get; set; } = GlobalHotkeyService.ModControl | GlobalHotkeyService.ModAlt;
     public uint ShortcutKey { get; set; } = 0x20;
     /// <summary>AutostartService applied its default once.</summary>
     public bool AutostartDefaultApplied { get; set; }

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     }
 
     private void SwapContent()
-        => ContentArea.Content = _model.LocalSelected ? (object)new DashboardView(_model, this) : new ModeChoiceView(_model);
+        => ContentArea.Content = _model.LocalSelected ? new DashboardView(_model, this) : new ModeChoiceView(_model);
 
     private void UpdateNotice()
     {
