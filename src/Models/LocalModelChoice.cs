@@ -29,7 +29,7 @@ public static class LocalModelChoiceExtensions
     /// <summary>Creates the model's engine from the files in folder.</summary>
     public static ISpeechEngine CreateEngine(this LocalModelChoice choice, string folder)
     {
-        string[] f = [.. choice.FileNames().Select(name => Path.Combine(folder, name))];
-        return choice == LocalModelChoice.Whisper ? new WhisperEngine(f[0]) : new SherpaEngine(f[0], f[1], f[2], f[3]);
+        string[] paths = [.. choice.FileNames().Select(name => Path.Combine(folder, name))];
+        return choice == LocalModelChoice.Whisper ? new WhisperEngine(paths[0]) : new SherpaEngine(paths[0], paths[1], paths[2], paths[3]);
     }
 }
