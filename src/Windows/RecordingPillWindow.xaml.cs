@@ -43,11 +43,11 @@ public partial class RecordingPillWindow : Window
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
-        var h = new WindowInteropHelper(this).Handle;
-        var ex = GetWindowLongPtr(h, GWL_EXSTYLE);
+        var handle = new WindowInteropHelper(this).Handle;
+        var exStyle = GetWindowLongPtr(handle, GWL_EXSTYLE);
         // WS_EX_NOACTIVATE keeps focus in the target application, so inserted text lands there.
         // WS_EX_TOOLWINDOW keeps the pill off the taskbar and out of Alt+Tab.
-        SetWindowLongPtr(h, GWL_EXSTYLE, ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+        SetWindowLongPtr(handle, GWL_EXSTYLE, exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
     }
 
     public void Show(AppModel model)
@@ -130,9 +130,9 @@ public partial class RecordingPillWindow : Window
         if (_model.Phase == DictationPhase.Recording)
         {
             UpdateState();
-            int s = _model.RecordingElapsedSeconds;
+            int seconds = _model.RecordingElapsedSeconds;
             // For example, 75 seconds shows as "01:15".
-            Timer.Text = $"{s / 60:00}:{s % 60:00}";
+            Timer.Text = $"{seconds / 60:00}:{seconds % 60:00}";
             // Столбики индикатора уровня: выше всего в центре, ниже к краям.
             double level = Math.Min(1, _model.AudioLevel * 2.8);
             int i = 0;
